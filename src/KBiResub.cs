@@ -82,17 +82,11 @@ namespace KBiResubBD
             }
             catch (CommunicationException e)
             {
-                // On a lost connection this reconnects, logs in again and retries the call once. A
-                // second CommunicationException thrown here is not caught by the sibling handlers,
-                // so it reaches the COM caller unwrapped.
+                // On a lost connection this reconnects and logs in again, but does not retry: the
+                // server may have applied the delta already, so the failure goes to the caller. A
+                // CommunicationException from the reconnect reaches the COM caller unwrapped.
                 this.InicializaServer();
-                var result = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors,
-                                 out ErrorCount,
-                                ref OwnerData);
-                if (result == null)
-                    return DBNull.Value;
-                else
-                    return result;
+                throw new System.Runtime.InteropServices.COMException(e.Message);
             }
             catch (TimeoutException e)
             {
@@ -337,9 +331,10 @@ namespace KBiResubBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
-            // Each call builds a new channel and overwrites com without closing the previous one.
-            // The contract requires a session, so server-side session state starts again after
-            // this.
+            // Each call aborts the previous channel, if any, and builds a new one. The contract
+            // requires a session, so server-side session state starts again after this.
+            if (com != null)
+                ((IClientChannel)com).Abort();
             var wrapper = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBiResubWCF>(valueA, valueB);
             com = wrapper.Channel;
 
@@ -407,12 +402,11 @@ namespace KBiResubBD
             }
             catch (TimeoutException e)
             {
-                // A timeout during login returns 0 with the timeout text in p_txtError and 0 in
-                // p_data_out. InicializaServer treats a 0 result as success, so a login that times
-                // out during a reconnect lets the retried call go ahead.
+                // A timeout during login returns -1 with the timeout text in p_txtError and 0 in
+                // p_data_out, so InicializaServer reports it as a failed login.
                 p_data_out = 0;
                 p_txtError = e.Message;
-                return 0;
+                return -1;
             }
             catch (Exception ex)
             {

@@ -20,6 +20,10 @@ namespace KBiResubServer
         /// The in and ref arguments of the last call, as the session received them.
         /// </summary>
         public object[] UltimosArgumentos;
+        /// <summary>
+        /// Set by a test: the next call runs, and then its reply is lost with the connection.
+        /// </summary>
+        public bool PerderRespuesta;
 
         private void ValidarSesion()
         {

@@ -123,6 +123,11 @@ namespace KBiResubServer
             try
             {
                 var resultado = metodo.Invoke(servicio, args);
+                if (servicio.PerderRespuesta)
+                {
+                    servicio.PerderRespuesta = false;
+                    throw new IOException("Respuesta perdida");
+                }
                 var salidas = parametros.Where(p => p.ParameterType.IsByRef).ToList();
                 respuesta = Message.CreateMessage(pedido.Version, contrato.ReplyAction, new Cuerpo(w =>
                 {

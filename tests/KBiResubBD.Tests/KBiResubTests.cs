@@ -1,6 +1,10 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using KBiResubBD;
 using KBiResubServer;
 using Xunit;
@@ -45,6 +49,16 @@ namespace KBiResubBD.Tests
             Assert.Equal(new object[] { "ana" }, datos);
             Assert.Equal(1, Conectar().ProgramLogin(new object[] { "", "clave" }, out _, out var error));
             Assert.Equal("Debe ingresar el usuario", error);
+            // A login that times out is not a success: a server that never answers.
+            var mudo = new TcpListener(IPAddress.Loopback, 0);
+            mudo.Start();
+            var k = new KBiResub();
+            k.Set_Appserver("localhost:" + ((IPEndPoint)mudo.LocalEndpoint).Port, "KBiResubWCF");
+            var canal = (IContextChannel)typeof(KBiResub).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(k);
+            canal.OperationTimeout = TimeSpan.FromSeconds(1);
+            Assert.NotEqual(0, k.ProgramLogin(new object[] { "ana", "clave" }, out _, out error));
+            Assert.NotEmpty(error);
+            mudo.Stop();
         }
 
         [Fact]
@@ -104,6 +118,12 @@ namespace KBiResubBD.Tests
             Assert.Equal(1, cuantos);
             Assert.Equal("P", k.AS_GetProviderNames());
             Assert.Equal("fila", k.AS_RowRequest("P", "fila", 0, ref owner));
+            // A delta whose reply is lost is reported, and not applied again on a new session.
+            var primera = Sesion;
+            primera.PerderRespuesta = true;
+            Assert.Throws<COMException>(() => k.AS_ApplyUpdates("P", delta, 0, out _, ref owner));
+            Assert.Equal(2, primera.Registros["P"].Count);
+            Assert.Empty(Sesion.Registros);
         }
 
         [Fact]
