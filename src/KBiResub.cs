@@ -8,7 +8,7 @@ namespace KBiResubBD
     [Guid("D76ABFFD-F060-4068-ABDA-008EFC30C9CB")]
     public interface IKBiResub
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string servidor, string servicio);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 
@@ -44,8 +44,8 @@ namespace KBiResubBD
         /// lost connections.
         /// </summary>
         private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
         /// <summary>
         /// Session-bound service channel. It is null until Set_Appserver runs, so every call before
         /// that throws NullReferenceException, which is then wrapped as a COMException.
@@ -317,7 +317,7 @@ namespace KBiResubBD
         {
             // The endpoint values kept by the last Set_Appserver call are reused to build a fresh
             // channel, which replaces the one that failed.
-            this.Set_Appserver(g_valueA, g_valueB);
+            this.Set_Appserver(g_servidor, g_servicio);
             // Replays the login with the input saved by the last ProgramLogin call, so a reconnect
             // only works after one login has been made on this instance. A nonzero result is
             // turned into a COM error carrying the server's error text.
@@ -327,15 +327,15 @@ namespace KBiResubBD
         }
         #region "Metodos de  Data APp"
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string servidor, string servicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_servidor = servidor;
+            g_servicio = servicio;
             // Each call aborts the previous channel, if any, and builds a new one. The contract
             // requires a session, so server-side session state starts again after this.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            var wrapper = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBiResubWCF>(valueA, valueB);
+            var wrapper = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBiResubWCF>(servidor, servicio);
             com = wrapper.Channel;
 
         }

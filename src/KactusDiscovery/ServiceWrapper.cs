@@ -4,14 +4,14 @@ using System.Xml;
 namespace KactusDiscovery
 {
     /// <summary>
-    /// Builds the session channel of T to the application server at net.tcp://{valueA}/{valueB},
-    /// where valueA is the server's host and port and valueB the service's name.
+    /// Builds the session channel of T to the application server at net.tcp://{servidor}/{servicio},
+    /// where servidor is the server's host and port and servicio the service's name.
     /// </summary>
     public class ServiceWrapper<T>
     {
         public T Channel { get; private set; }
 
-        public ServiceWrapper(string valueA, string valueB)
+        public ServiceWrapper(string servidor, string servicio)
         {
             // Replies larger than the default 64 KB must come through.
             var binding = new NetTcpBinding(SecurityMode.None)
@@ -19,7 +19,7 @@ namespace KactusDiscovery
                 MaxReceivedMessageSize = int.MaxValue,
                 ReaderQuotas = XmlDictionaryReaderQuotas.Max
             };
-            var factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            var factory = new ChannelFactory<T>(binding, new EndpointAddress("net.tcp://" + servidor + "/" + servicio));
             Channel = factory.CreateChannel();
         }
     }
