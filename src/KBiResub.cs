@@ -119,7 +119,7 @@ namespace KBiResubBD
             // Only an object[] is passed through as is. Any other value, including a single
             // scalar, is wrapped in a one-element array, because the service contract takes
             // object[].
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
             {
                 paramsObject = (object[])Params;
             }
@@ -181,8 +181,7 @@ namespace KBiResubBD
 
             try
             {
-                var result = com.AS_DataRequest(ProviderName, vObjData);
-                return result;
+                return com.AS_DataRequest(ProviderName, vObjData);
             }
             catch (FaultException e)
             {
@@ -335,8 +334,7 @@ namespace KBiResubBD
             // requires a session, so server-side session state starts again after this.
             if (com != null)
                 ((IClientChannel)com).Abort();
-            var wrapper = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBiResubWCF>(servidor, servicio);
-            com = wrapper.Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKBiResubWCF>(servidor, servicio).Channel;
 
         }
 
@@ -576,8 +574,7 @@ namespace KBiResubBD
                 // The input must be an object[]. A DBNull here is not converted to an empty array
                 // as it is in Generic.
                 object[] objData = (object[])pDataIN;
-                var r = com.GenerarRMT(objData) ;
-                return r;
+                return com.GenerarRMT(objData);
             }
             catch (FaultException e)
             {
